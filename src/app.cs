@@ -18,6 +18,9 @@ namespace CloudSentinel.Client
         // 共享的 Playwright 浏览器实例
         public static IBrowser SharedBrowser { get; private set; }
 
+        // Playwright 驱动实例，退出时释放
+        private IPlaywright _playwright;
+
         /// <summary>
         /// 程序启动入口
         /// </summary>
@@ -33,9 +36,7 @@ namespace CloudSentinel.Client
             // 1. 初始化浏览器（优先使用捆绑档的浏览器）
             try
             {
-                // The Playwright instance is not kept. Only SharedBrowser stays reachable, and
-                // OnExit closes only the browser.
-                var playwright = await Playwright.CreateAsync();
+                _playwright = await Playwright.CreateAsync();
                 // 检测捆绑的 Chromium 可执行文件路径
                 string baseDir = AppDomain.CurrentDomain.BaseDirectory;
                 // This wildcard path is only a placeholder. It is replaced on success, and the
@@ -56,7 +57,7 @@ namespace CloudSentinel.Client
                     // shuts the app down.
                     throw new Exception("未找到捆绑的 Chromium 浏览器");
                 }
-                SharedBrowser = await playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions
+                SharedBrowser = await _playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions
                 {
                     Headless = true,
                     ExecutablePath = exePath,
@@ -162,7 +163,7 @@ namespace CloudSentinel.Client
         /// <summary>
         /// 程序退出时关闭托盘图标并关闭共享 Playwright 浏览器
         /// </summary>
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             // 清理资源
             _notifyIcon?.Dispose();
@@ -170,10 +171,10 @@ namespace CloudSentinel.Client
             // 关闭共享浏览器
             if (SharedBrowser != null)
             {
-                // OnExit is async void, so base.OnExit may run after the process has already begun
-                // tearing down.
-                await SharedBrowser.CloseAsync();
+                // 等待关闭完成，进程结束前浏览器已退出
+                SharedBrowser.CloseAsync().Wait();
             }
+            _playwright?.Dispose();
 
             base.OnExit(e);
         }
