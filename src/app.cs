@@ -33,7 +33,7 @@ namespace CloudSentinel.Client
             // exit path must call Shutdown.
             base.OnStartup(e);
 
-            // 1. 初始化浏览器（优先使用捆绑档的浏览器）
+            // 初始化浏览器（优先使用捆绑档的浏览器）
             try
             {
                 _playwright = await Playwright.CreateAsync();
@@ -73,7 +73,7 @@ namespace CloudSentinel.Client
                 return;
             }
 
-            // 2. 初始化核心服务
+            // 初始化核心服务
             var db = new LocalDatabase();
             var apiService = new ApiService("https://api.monitor.example/"); // 生产环境 API
             var authService = new AuthService(apiService, db);
@@ -84,7 +84,7 @@ namespace CloudSentinel.Client
             // cancelling the dialog, which shuts the app down.
             while (!isAuthenticated)
             {
-                // 2. 登录
+                // 登录
                 var login = new LoginWindow(authService);
                 // A new LoginWindow is built each pass because a closed WPF window cannot be shown
                 // again.
@@ -95,7 +95,7 @@ namespace CloudSentinel.Client
                     return;
                 }
 
-                // 3. 检查会员
+                // 检查会员
                 if (!authService.IsMemberValid())
                 {
                     MessageBox.Show($"登录失败：{authService.LastErrorMessage ?? "会员验证不通过"}。请重新登录。", "权限不足", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -115,10 +115,10 @@ namespace CloudSentinel.Client
             var scheduler = new SchedulerService(probeService, db);
             var reportService = new ReportService(apiService, db);
 
-            // 4. 启动主窗口
+            // 启动主窗口
             MainWindow main = new MainWindow(db, apiService, taskSync, probeService, scheduler, reportService, authService);
 
-            // 6. 设置托盘图标
+            // 设置托盘图标
             try
             {
                 // A missing or unreadable PNG throws here, and the catch falls back to the stock
@@ -156,7 +156,7 @@ namespace CloudSentinel.Client
             contextMenu.Items.Add("退出", null, (s, ev) => Shutdown());
             _notifyIcon.ContextMenuStrip = contextMenu;
 
-            // 7. 显示主窗口
+            // 显示主窗口
             main.Show();
         }
 
